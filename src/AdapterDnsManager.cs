@@ -76,8 +76,10 @@ namespace IPv6LocationToggle
             }
 
             // Stop turns cmdlet errors into exceptions, so an adapter listing failure reaches the
-            // outer catch and exits with code 1.
+            // outer catch and exits with code 1. Output is switched to UTF-8, the encoding Execute
+            // reads, as PowerShell otherwise writes redirected output in the OEM code page.
             return
+                "[Console]::OutputEncoding=[System.Text.Encoding]::UTF8;" +
                 "$ErrorActionPreference='Stop';" +
                 "try{" +
                 "$adapters=@(Get-NetAdapter -Physical -ErrorAction Stop | Where-Object {" +

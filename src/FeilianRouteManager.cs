@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -143,8 +144,11 @@ namespace IPv6LocationToggle
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.RedirectStandardOutput = true;
                 p.StartInfo.RedirectStandardError = true;
-                p.StartInfo.StandardOutputEncoding = Encoding.ASCII;
-                p.StartInfo.StandardErrorEncoding = Encoding.ASCII;
+                // route.exe writes its messages in the OEM code page.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                Encoding oem = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+                p.StartInfo.StandardOutputEncoding = oem;
+                p.StartInfo.StandardErrorEncoding = oem;
                 p.Start();
                 string stdout = p.StandardOutput.ReadToEnd();
                 string stderr = p.StandardError.ReadToEnd();
@@ -275,14 +279,15 @@ namespace IPv6LocationToggle
         private static bool HasFeilianProcess()
         {
             // ProcessName can throw for a process that exits during the scan. That process is
-            // skipped and disposed.
+            // skipped. Every process is disposed, also after the VPN's has been found.
+            bool found = false;
             foreach (Process p in Process.GetProcesses())
             {
                 try
                 {
-                    if (LooksLikeFeilian(p.ProcessName))
+                    if (!found && LooksLikeFeilian(p.ProcessName))
                     {
-                        return true;
+                        found = true;
                     }
                 }
                 catch
@@ -293,7 +298,7 @@ namespace IPv6LocationToggle
                     p.Dispose();
                 }
             }
-            return false;
+            return found;
         }
 
         /// <summary>
