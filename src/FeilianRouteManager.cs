@@ -357,7 +357,7 @@ namespace IPv6LocationToggle
             return destination + "/" + bits;
         }
 
-        private static string LooksLikeFeilianValue(string value)
+        private static string LowerOrEmpty(string value)
         {
             return value == null ? string.Empty : value.ToLowerInvariant();
         }
@@ -368,7 +368,7 @@ namespace IPv6LocationToggle
         /// </summary>
         private static bool LooksLikeFeilian(string value)
         {
-            string lower = LooksLikeFeilianValue(value);
+            string lower = LowerOrEmpty(value);
             return lower.Contains("corplink") || lower.Contains("feilian") || lower.Contains("飞连") || lower.Contains("volcengine");
         }
     }
